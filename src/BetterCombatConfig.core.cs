@@ -112,7 +112,7 @@ namespace MELNOTO.BetterCombat
         private void Shutdown()
         {
             MELNOTO.BetterCombat.Patches.BowDrawCancelInput.Reset();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
             _harmony = null;
             _runtime?.Dispose();
             _runtime = null;

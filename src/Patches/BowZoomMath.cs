@@ -33,3 +33,41 @@ internal static class BowZoomMath
             1f - Mathf.Exp(-safeSpeed * safeDelta));
     }
 }
+
+/// <summary>
+/// Runs after the game set the field of view from m_fov. While Camera.BowZoom applies the view moves toward
+/// BowZoomFov, otherwise back toward m_fov; Off leaves the camera alone. Visual and local: no policy.
+/// </summary>
+[HarmonyPatch(typeof(GameCamera), "UpdateCamera")]
+internal static class BowZoomCameraPatch
+{
+    /// <summary>
+    /// The smoothed field of view; NaN until the first frame, and again after Off.
+    /// </summary>
+    private static float _fieldOfView = float.NaN;
+
+    private static void Postfix(GameCamera __instance, Camera ___m_camera, float dt)
+    {
+        var settings = Plugin.Settings;
+        if (settings == null || settings.BowZoom.Value == BowZoomMode.Off || !___m_camera)
+        {
+            _fieldOfView = float.NaN;
+            return;
+        }
+        Player player = Player.m_localPlayer;
+        ItemDrop.ItemData weapon = player ? player.GetCurrentWeapon() : null;
+        bool zooming = player
+            && BowZoomMath.CanApply(!player.IsDead(), player.IsTeleporting(), player.InCutscene(),
+                player.IsAttached(), DodgeInput.GameplayInputAvailable(), GameCamera.InFreeFly())
+            && (settings.BowZoom.Value == BowZoomMode.WhileDrawing
+                ? player.IsDrawingBow()
+                : weapon != null && weapon.m_shared != null && WeaponKinds.IsBow(weapon.m_shared.m_skillType));
+        if (float.IsNaN(_fieldOfView)) _fieldOfView = __instance.m_fov;
+        _fieldOfView = BowZoomMath.Step(_fieldOfView,
+            zooming ? settings.BowZoomFov.Value : __instance.m_fov,
+            BowZoomMath.TransitionSpeed(zooming, settings.BowZoomDrawSpeed.Value,
+                settings.BowZoomReleaseSpeed.Value), dt);
+        ___m_camera.fieldOfView = _fieldOfView;
+        if (__instance.m_skyCamera) __instance.m_skyCamera.fieldOfView = _fieldOfView;
+    }
+}

@@ -267,7 +267,7 @@ internal static class PriorityDodgeUpdatePatch
     }
 }
 
-[HarmonyPatch(typeof(Character), nameof(Character.IsEncumbered))]
+[HarmonyPatch(typeof(Player), nameof(Player.IsEncumbered))]
 internal static class PriorityDodgeEncumbrancePatch
 {
     /// <summary>

@@ -270,3 +270,184 @@ internal static class AttackStaminaPatch
         __result = Mathf.Max(0f, __result * multiplier);
     }
 }
+
+/// <summary>
+/// The local player's thrown spear, per world: when he picks that spear up again with an empty right hand,
+/// it goes back into the hand.
+/// </summary>
+internal static class SpearEquipmentRecovery
+{
+    private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> RightItem =
+        AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_rightItem");
+    private static ItemDrop.ItemData _thrownSpear;
+
+    internal static void Remember(Player player, ItemDrop.ItemData spear)
+    {
+        if (ResponsiveBlock.IsLocalOwner(player)) _thrownSpear = spear;
+    }
+
+    /// <summary>
+    /// The drop's item when it is the remembered spear dropped for this thrower, else null. A dropped item is
+    /// a copy that shares the thrown item's shared data.
+    /// </summary>
+    internal static ItemDrop.ItemData Match(Player player, ItemDrop drop)
+    {
+        if (_thrownSpear == null || !drop || drop.m_itemData == null
+            || drop.m_itemData.m_shared != _thrownSpear.m_shared || !ResponsiveBlock.IsLocalOwner(player)
+            || SpearPickupOwnership.GetOwner(drop) != player.GetPlayerID()) return null;
+        return drop.m_itemData;
+    }
+
+    internal static void Restore(Player player, ItemDrop.ItemData spear)
+    {
+        if (spear == null || RightItem(player) != null
+            || !player.GetInventory().ContainsItem(spear)) return;
+        _thrownSpear = null;
+        player.EquipItem(spear);
+    }
+
+    internal static void Clear() => _thrownSpear = null;
+}
+
+/// <summary>
+/// Every projectile is set up here. A player's bow or crossbow shot takes the final velocity and gravity
+/// multipliers after the trajectory mode; a thrown spear takes the spear multipliers and remembers its
+/// thrower.
+/// </summary>
+[HarmonyPatch(typeof(Projectile), nameof(Projectile.Setup))]
+internal static class ProjectileSetupPatch
+{
+    private static void Prefix(Projectile __instance, Character owner, ref Vector3 velocity,
+        ItemDrop.ItemData item)
+    {
+        CombatPolicy policy = Plugin.Policy;
+        if (!policy.Enabled || !(owner is Player player) || item == null || item.m_shared == null) return;
+        Skills.SkillType skill = item.m_shared.m_skillType;
+        if (WeaponKinds.IsBow(skill))
+        {
+            velocity *= policy.BowVelocityMultiplier;
+            // The progressive part is for draw bows only, as ProgressiveBowVelocityPatch limits its bonus.
+            __instance.m_gravity *= BowTrajectoryMath.GravityMultiplier(
+                WeaponKinds.IsDrawBow(skill) ? policy.BowTrajectory : BowTrajectoryMode.Native,
+                policy.ProgressiveBowGravityMultiplier, policy.BowGravityMultiplier);
+        }
+        else if (WeaponKinds.IsSpear(skill))
+        {
+            velocity *= policy.SpearVelocityMultiplier;
+            __instance.m_gravity *= policy.SpearGravityMultiplier;
+            __instance.gameObject.AddComponent<SpearProjectileOwner>().PlayerId = player.GetPlayerID();
+            SpearEquipmentRecovery.Remember(player, item);
+        }
+    }
+
+    /// <summary>
+    /// The shooter's own instance decides arrow recovery; SpawnOnHit then drops one of the shot's ammo where
+    /// it hits.
+    /// </summary>
+    private static void Postfix(Projectile __instance, Character owner, ItemDrop.ItemData item,
+        ItemDrop.ItemData ammo)
+    {
+        if (Plugin.Policy.Enabled && ammo != null && item != null && item.m_shared != null
+            && WeaponKinds.IsBow(item.m_shared.m_skillType) && owner is Player player
+            && ResponsiveBlock.IsLocalOwner(player)
+            && UnityEngine.Random.value < Plugin.Policy.ArrowRecoveryChance)
+            __instance.m_spawnItem = ammo;
+    }
+}
+
+/// <summary>Drops made while a thrown spear lands carry its thrower's id.</summary>
+[HarmonyPatch(typeof(Projectile), "SpawnOnHit")]
+internal static class SpearDropContextPatch
+{
+    private static void Prefix(Projectile __instance, out long __state)
+    {
+        SpearProjectileOwner owner = __instance.GetComponent<SpearProjectileOwner>();
+        __state = SpearDropContext.Enter(owner ? owner.PlayerId : 0L);
+    }
+
+    private static Exception Finalizer(long __state, Exception __exception)
+    {
+        SpearDropContext.Restore(__state);
+        return __exception;
+    }
+}
+
+[HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.DropItem))]
+internal static class SpearDropOwnerPatch
+{
+    private static void Postfix(ItemDrop __result)
+        => SpearPickupOwnership.SetOwner(__result, SpearDropContext.OwnerId);
+}
+
+/// <summary>
+/// Auto-pickup leaves a spear another player threw; a manual pickup (no auto-pickup delay) stays allowed.
+/// </summary>
+[HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.CanPickup))]
+internal static class SpearAutoPickupPatch
+{
+    private static void Postfix(ItemDrop __instance, bool autoPickupDelay, ref bool __result)
+    {
+        Player player = Player.m_localPlayer;
+        if (__result && autoPickupDelay && Plugin.Policy.Enabled && player
+            && !SpearPickupOwnership.CanAutoPickup(SpearPickupOwnership.GetOwner(__instance),
+                player.GetPlayerID()))
+            __result = false;
+    }
+}
+
+[HarmonyPatch(typeof(Humanoid), nameof(Humanoid.Pickup))]
+internal static class SpearPickupRecoveryPatch
+{
+    private static void Prefix(Humanoid __instance, GameObject go, out ItemDrop.ItemData __state)
+    {
+        __state = Plugin.Policy.Enabled && __instance is Player player && go
+            ? SpearEquipmentRecovery.Match(player, go.GetComponent<ItemDrop>()) : null;
+    }
+
+    private static void Postfix(Humanoid __instance, bool __result, ItemDrop.ItemData __state)
+    {
+        if (__result && __instance is Player player) SpearEquipmentRecovery.Restore(player, __state);
+    }
+}
+
+internal sealed class MeleeTargetingState
+{
+    internal bool Changed;
+    internal float MaxYAngle;
+    internal float CharacterRadius;
+}
+
+/// <summary>
+/// A player's melee attack aims up to MeleeVerticalAngle and widens the character-only trace by
+/// MeleeCharacterRadiusBonus, for this attack only.
+/// </summary>
+[HarmonyPatch(typeof(Attack), "DoMeleeAttack")]
+internal static class MeleeTargetingPatch
+{
+    private static void Prefix(Attack __instance, Humanoid ___m_character,
+        out MeleeTargetingState __state)
+    {
+        __state = new MeleeTargetingState();
+        CombatPolicy policy = Plugin.Policy;
+        if (!policy.Enabled || !___m_character || !___m_character.IsPlayer()) return;
+        __state.Changed = true;
+        __state.MaxYAngle = __instance.m_maxYAngle;
+        __state.CharacterRadius = __instance.m_attackRayWidthCharExtra;
+        __instance.m_maxYAngle = policy.MeleeVerticalAngle;
+        __instance.m_attackRayWidthCharExtra += policy.MeleeCharacterRadiusBonus;
+    }
+
+    /// <summary>
+    /// A finalizer, so the attack's own values return even if the attack throws.
+    /// </summary>
+    private static Exception Finalizer(Attack __instance, MeleeTargetingState __state,
+                                       Exception __exception)
+    {
+        if (__state != null && __state.Changed)
+        {
+            __instance.m_maxYAngle = __state.MaxYAngle;
+            __instance.m_attackRayWidthCharExtra = __state.CharacterRadius;
+        }
+        return __exception;
+    }
+}

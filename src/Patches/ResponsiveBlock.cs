@@ -228,13 +228,13 @@ namespace MELNOTO.BetterCombat.Patches
         }
 
         internal static bool IsCancelling(Player player) =>
-            Plugin.Policy.Enabled && Plugin.Policy.BlockCancel != BlockCancelMode.Disabled &&
+            Plugin.Policy.Enabled && Plugin.Policy.BlockCancel != BlockCancelMode.Off &&
             IsLocalOwner(player) && IsRawBlocking(player) &&
             CurrentAttack(player) is Attack attack && CancelledAttacks.Contains(attack) &&
             AttackAborted(attack);
 
         internal static bool SuppressAttackWhileBlocking(Player player) =>
-            Plugin.Policy.Enabled && Plugin.Policy.BlockCancel != BlockCancelMode.Disabled &&
+            Plugin.Policy.Enabled && Plugin.Policy.BlockCancel != BlockCancelMode.Off &&
             IsLocalOwner(player) && IsRawBlocking(player) && CanBeginBlock(player);
 
         internal static void MarkCommitted(Attack attack, Character character)
@@ -286,6 +286,20 @@ namespace MELNOTO.BetterCombat.Patches
             // player as free.
             if (__result && ResponsiveBlock.IsCancelling(__instance)) __result = false;
         }
+    }
+
+    /// <summary>The attack's hit trigger commits it, so RecoveryOnly may cancel what follows.</summary>
+    [HarmonyPatch(typeof(Attack), nameof(Attack.OnAttackTrigger))]
+    static class AttackCommitPatch
+    {
+        static void Postfix(Attack __instance, Humanoid ___m_character) =>
+            ResponsiveBlock.MarkCommitted(__instance, ___m_character);
+    }
+
+    [HarmonyPatch(typeof(Attack), nameof(Attack.Stop))]
+    static class AttackStopPatch
+    {
+        static void Postfix(Attack __instance) => ResponsiveBlock.ClearAttack(__instance);
     }
 
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack))]
