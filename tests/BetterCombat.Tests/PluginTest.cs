@@ -63,6 +63,11 @@ public abstract class PluginTest : IDisposable
         ZInput.ButtonsDown.Clear();
     }
 
+    protected void Frames(int count)
+    {
+        for (var frame = 0; frame < count; frame++) Frame();
+    }
+
     protected GameObject Track(GameObject gameObject)
     {
         _objects.Add(gameObject);
@@ -107,6 +112,8 @@ public abstract class PluginTest : IDisposable
         => player.SetControls(move, attackHold, attackHold, false, false, blockHold, blockHold, jump, false, false, false, dodge);
 
     protected static T Field<T>(object target, string name) => Traverse.Create(target).Field(name).GetValue<T>();
+
+    protected static void SetField(object target, string name, object value) => Traverse.Create(target).Field(name).SetValue(value);
 
     protected static void Call(object target, string method, params object[] arguments) => Traverse.Create(target).Method(method, arguments).GetValue();
 
