@@ -84,6 +84,7 @@ public class DefenseTests : PluginTest
         Frames(5);
         player.BlockAttack(Hit(attacker, 10f), attacker);
         Call(player, "RPC_HitWhileDodging", 0L);
+        Call(Spawn<Player>(), "RPC_HitWhileDodging", 0L);
         Assert.Equal(new[] { "Perfect block · 100 ms", "Perfect dodge" }, hud.m_shownMessages);
 
         Plugin.Settings.TrainingFeedback.Value = false;
