@@ -35,14 +35,9 @@ namespace MELNOTO.ModCore.API
 
     public sealed class CombatHitSnapshot
     {
-        public CombatHitSnapshot(HitData hit)
-        {
-            TotalDamage = hit.GetTotalDamage();
-            Ranged = hit.m_ranged;
-        }
+        public CombatHitSnapshot(HitData hit) => TotalDamage = hit.GetTotalDamage();
 
         public float TotalDamage { get; }
-        public bool Ranged { get; }
     }
 
     public sealed record CombatObservation(string PlayerId, double Timestamp, CombatContextFlags Flags, string OpponentId, string BossId,

@@ -151,7 +151,7 @@ namespace MELNOTO.ModCore.API
         public IReadOnlyList<ConfigSettingDescriptor> GetSettings(ModuleId owner) => _settings.Where(setting => setting.Owner.Equals(owner)).ToList();
     }
 
-    public enum LifecycleEventKind { WorldStarted, WorldStopping, WorldLeft }
+    public enum LifecycleEventKind { WorldStopping, WorldLeft }
 
     public sealed record LifecycleEvent(LifecycleEventKind Kind);
 

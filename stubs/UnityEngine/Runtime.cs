@@ -40,7 +40,6 @@ namespace UnityEngine
     /// <summary>An animator with no layers and no states: nothing plays in the stand-in.</summary>
     public class Animator : Behaviour
     {
-        private readonly Dictionary<int, int> m_integers = new Dictionary<int, int>();
         public float speed = 1f;
         public int layerCount => 0;
 
@@ -59,7 +58,7 @@ namespace UnityEngine
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
         public int GetLayerIndex(string layerName) => -1;
         public bool HasState(int layerIndex, int stateID) => false;
-        public int GetInteger(int id) => m_integers.TryGetValue(id, out var value) ? value : 0;
+        public int GetInteger(int id) => 0;
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer) { }
     }
 }

@@ -9,10 +9,8 @@ public class HitData
 {
     public struct DamageTypes
     {
-        public float m_blunt;
         public float m_slash;
-        public float m_pierce;
-        public float GetTotalDamage() => m_blunt + m_slash + m_pierce;
+        public float GetTotalDamage() => m_slash;
     }
 
     public DamageTypes m_damage;
@@ -29,7 +27,7 @@ public class HitData
 
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal, Projectile = 2 }
 
     /// <summary>Stand-in for the length of the attack animation.</summary>
     private const float c_attackDuration = 1f;

@@ -48,7 +48,6 @@ public class ZDO
     public long GetLong(string name, long defaultValue = 0L) => m_longs.TryGetValue(name, out long value) ? value : defaultValue;
     public void Set(string name, long value) => m_longs[name] = value;
     public void Set(int hash, bool value) => m_bools[hash] = value;
-    public bool GetBool(int hash, bool defaultValue = false) => m_bools.TryGetValue(hash, out bool value) ? value : defaultValue;
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -110,11 +109,9 @@ public class ZPackage
     public int Size() => (int)m_stream.Length;
 }
 
+/// <summary>Syncs animation parameters in the game; the stand-in has no animation to drive.</summary>
 public class ZSyncAnimation : MonoBehaviour
 {
-    private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
-    private readonly List<string> m_triggers = new List<string>();
-
-    public void SetBool(string name, bool value) => m_bools[name] = value;
-    public void SetTrigger(string name) => m_triggers.Add(name);
+    public void SetBool(string name, bool value) { }
+    public void SetTrigger(string name) { }
 }

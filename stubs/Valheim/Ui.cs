@@ -11,7 +11,6 @@ public class Terminal : MonoBehaviour
 public class Console : Terminal
 {
     private static Console m_instance;
-    public static Console instance => m_instance;
     private void Awake() => m_instance = this;
     public static bool IsVisible() => m_instance && m_instance.isActiveAndEnabled;
 }
@@ -114,8 +113,6 @@ public class GameCamera : MonoBehaviour
     public Camera m_skyCamera;
     private Camera m_camera;
     private bool m_freeFly;
-
-    public static GameCamera instance => m_instance;
 
     private void Awake()
     {
