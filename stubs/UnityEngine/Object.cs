@@ -148,6 +148,7 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public float mass = 1f;
+        public Vector3 velocity;
     }
 
     public class Camera : Behaviour

@@ -17,7 +17,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        E = 101,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
     }
 
     public static class Input

@@ -10,11 +10,13 @@ public class Character : MonoBehaviour
 {
     private const float c_PushForceScale = 2.5f;
     private const float c_ContinuousPushForce = 20f;
+    private const float c_PushForceDissipation = 100f;
     private static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
     public bool m_boss;
     public float m_health = 10f;
+    public float m_speed = 10f;
     /// <summary>Stand-in state the game takes from physics and animation; the host sets it.</summary>
     public bool m_swimming, m_onGround = true, m_staggering;
     protected Vector3 m_moveDir = Vector3.zero;
@@ -83,6 +85,19 @@ public class Character : MonoBehaviour
         float along = Vector3.Dot(direction, velocity);
         if (along < c_ContinuousPushForce) velocity += direction * (c_ContinuousPushForce - along);
         if (IsSwimming() || m_flying) velocity *= 0.5f;
+    }
+
+    /// <summary>
+    /// The game's movement step, cut to walking: the body's velocity from the move direction and the push,
+    /// then the push fades. The stand-in has no physics, so the body moves here.
+    /// </summary>
+    protected void UpdateMotion(float dt)
+    {
+        Vector3 velocity = m_moveDir * m_speed;
+        AddPushbackForce(ref velocity);
+        m_body.velocity = velocity;
+        transform.position += velocity * dt;
+        m_pushForce = Vector3.MoveTowards(m_pushForce, Vector3.zero, c_PushForceDissipation * dt);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -306,6 +321,7 @@ public class Player : Humanoid
         UpdateAttack(dt);
         UpdateBlock(dt);
         UpdateDodge(dt);
+        UpdateMotion(dt);
         AutoPickup(dt);
     }
 
@@ -347,8 +363,9 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetDodgeStaminaUse() => m_dodgeStaminaUsage;
 
+    /// <summary>Private in the game; internal here because the stand-in's attack calls it as the game's RPC.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void RPC_HitWhileDodging(long sender) => AddStamina(GetDodgeStaminaUse() * m_perfectDodgeStaminaReturnMultiplier);
+    internal void RPC_HitWhileDodging(long sender) => AddStamina(GetDodgeStaminaUse() * m_perfectDodgeStaminaReturnMultiplier);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool InAttack() => base.InAttack();

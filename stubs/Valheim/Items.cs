@@ -96,7 +96,8 @@ public class Attack
 
     /// <summary>
     /// Stand-in for the game's ray casts: hits every other character within reach (the character-only
-    /// radius included) whose elevation seen from the attacker is within m_maxYAngle.
+    /// radius included) whose elevation seen from the attacker is within m_maxYAngle. The hit is dodgeable:
+    /// a dodge-invincible player takes no damage and gets the perfect-dodge call instead.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoMeleeAttack()
@@ -108,7 +109,8 @@ public class Attack
             float flat = new Vector3(offset.x, 0f, offset.z).magnitude;
             if (target == m_character || offset.magnitude > m_attackRange + m_attackRayWidthCharExtra
                 || Mathf.Abs(Mathf.Atan2(offset.y, flat) * Mathf.Rad2Deg) > m_maxYAngle) continue;
-            target.Damage(new HitData { m_damage = m_weapon.m_shared.m_damages, m_dir = offset, m_attacker = m_character.GetZDOID() });
+            if (target.IsDodgeInvincible() && target is Player dodging) dodging.RPC_HitWhileDodging(0L);
+            else target.Damage(new HitData { m_damage = m_weapon.m_shared.m_damages, m_dodgeable = true, m_dir = offset, m_attacker = m_character.GetZDOID() });
         }
     }
 

@@ -16,7 +16,18 @@ public class DefenseTests : PluginTest
         player.m_blockStaminaDrain = 20f;
         player.m_perfectBlockStaminaDrain = 10f;
         var shield = Equip(player, Item(ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Swords));
-        return (player, Spawn<Humanoid>(), shield);
+        var attacker = Spawn<Humanoid>();
+        Equip(attacker, Sword()).m_shared.m_damages.m_slash = 10f;
+        return (player, attacker, shield);
+    }
+
+    /// <summary>The players press dodge; in the next frame the attacker's sword swings through them.</summary>
+    private void HitWhileDodging(Humanoid attacker, params Player[] players)
+    {
+        foreach (var player in players) Controls(player, dodge: true);
+        Frame();
+        attacker.StartAttack(null, false);
+        attacker.OnAttackTrigger();
     }
 
     private static float StaminaPaid(Player player, HitData hit, Character attacker)
@@ -83,15 +94,14 @@ public class DefenseTests : PluginTest
         PressBlock(player);
         Frames(5);
         player.BlockAttack(Hit(attacker, 10f), attacker);
-        Call(player, "RPC_HitWhileDodging", 0L);
-        Call(Spawn<Player>(), "RPC_HitWhileDodging", 0L);
+        HitWhileDodging(attacker, player, Spawn<Player>());
         Assert.Equal(new[] { "Perfect block · 100 ms", "Perfect dodge" }, hud.m_shownMessages);
 
         Plugin.Settings.TrainingFeedback.Value = false;
         PressBlock(player);
         Frames(5);
         player.BlockAttack(Hit(attacker, 10f), attacker);
-        Call(player, "RPC_HitWhileDodging", 0L);
+        HitWhileDodging(attacker, player);
         Assert.Equal(2, hud.m_shownMessages.Count);
     }
 
@@ -211,16 +221,16 @@ public class DefenseTests : PluginTest
     public void PerfectDodgeRefundIsScaledForEachCallWithoutCompounding()
     {
         Start("[Defense]\nPerfectDodgeRefundMultiplier = 2\n");
-        var player = LocalPlayer();
+        var (player, attacker, _) = Blocker();
         var events = new List<CombatDodgeResolvedEvent>();
         Core.Events.Subscribe<CombatDodgeResolvedEvent>(Other, events.Add);
         player.m_perfectDodgeStaminaReturnMultiplier = 1f;
         player.UseStamina(50f);
 
-        Call(player, "RPC_HitWhileDodging", 0L);
-        Call(player, "RPC_HitWhileDodging", 0L);
+        HitWhileDodging(attacker, player);
+        attacker.OnAttackTrigger();
 
-        Assert.Equal(90f, player.GetStamina());
+        Assert.Equal((80f, 100f), (player.GetStamina(), player.GetHealth()));
         Assert.Equal(1f, player.m_perfectDodgeStaminaReturnMultiplier);
         Assert.Equal(2, events.Count);
         Assert.True(events[0].Perfect);

@@ -66,18 +66,16 @@ public class OffenseTests : PluginTest
         var player = LocalPlayer();
         var enemy = Spawn<Humanoid>();
 
-        player.ApplyPushback(new Vector3(2f, 0f, 0f), 30f);
+        player.Damage(new HitData { m_pushForce = 30f, m_dir = new Vector3(2f, 0f, 0f) });
         enemy.ApplyPushback(new Vector3(2f, 0f, 0f), 10f);
 
         Assert.Equal(25f, Field<Vector3>(player, "m_pushForce").magnitude, 3);
         Assert.Equal(16.25f, Field<Vector3>(enemy, "m_pushForce").magnitude, 3);
-        var velocity = new object[] { Vector3.zero };
-        AccessTools.Method(typeof(Character), "AddPushbackForce").Invoke(player, velocity);
-        Assert.Equal(new Vector3(8f, 0f, 0f), (Vector3)velocity[0]);
+        Frame(0.05f);
+        Assert.Equal(0.4f, player.transform.position.x, 3);
         player.m_swimming = true;
-        velocity[0] = Vector3.zero;
-        AccessTools.Method(typeof(Character), "AddPushbackForce").Invoke(player, velocity);
-        Assert.Equal(new Vector3(4f, 0f, 0f), (Vector3)velocity[0]);
+        for (var frame = 0; frame < 5; frame++) Frame(0.05f);
+        Assert.Equal(1.2f, player.transform.position.x, 3);
     }
 
     [Fact]
@@ -194,16 +192,17 @@ public class OffenseTests : PluginTest
     [Fact]
     public void TheHotkeyCancelsADrawSwallowsItsInteractionAndTheHeldAttack()
     {
-        Start();
+        Start("[Archery]\nBowDrawCancelHotkey = Q\n");
         var player = LocalPlayer();
         Equip(player, Ranged(ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, 50f, draw: true));
         var loot = Prefab<ItemDrop>();
         loot.m_itemData = Sword();
         Controls(player, attackHold: true);
+        Input.KeysDown.Add(KeyCode.E);
         Frames(10);
         Assert.True(player.IsDrawingBow());
 
-        Input.KeysDown.Add(KeyCode.E);
+        Input.KeysDown.Add(KeyCode.Q);
         Frame();
         player.Interact(loot.gameObject, false, false);
         Assert.False(player.IsDrawingBow());
@@ -218,7 +217,7 @@ public class OffenseTests : PluginTest
         Assert.True(player.IsDrawingBow());
 
         Plugin.Settings.BowDrawCancelHotkey.Value = new KeyboardShortcut(KeyCode.None);
-        Input.KeysDown.Add(KeyCode.E);
+        Input.KeysDown.Add(KeyCode.Q);
         Frame();
         Assert.True(player.IsDrawingBow());
     }

@@ -115,8 +115,6 @@ public abstract class PluginTest : IDisposable
 
     protected static void SetField(object target, string name, object value) => Traverse.Create(target).Field(name).SetValue(value);
 
-    protected static void Call(object target, string method, params object[] arguments) => Traverse.Create(target).Method(method, arguments).GetValue();
-
     protected HitData Hit(Character attacker, float damage) => new HitData { m_damage = { m_slash = damage }, m_attacker = attacker ? attacker.GetZDOID() : ZDOID.None };
 
     public void Dispose()
