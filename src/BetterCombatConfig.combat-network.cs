@@ -120,12 +120,10 @@ namespace MELNOTO.BetterCombat
                 // An unchanged payload neither bumps the revision nor sends a broadcast.
                 if (!Equal(bytes, _lastServerPolicy))
                 {
-                    _lastServerPolicy = bytes;
                     // The revision is the larger of last+1 and the current UTC tick count, so it
                     // always rises, even across a restart that reset the counter to 0.
                     _policyRevision = Math.Max(_policyRevision + 1,
                         DateTime.UtcNow.Ticks);
-                    Plugin.Policy = policy;
                     PolicySnapshot appliedPolicy;
                     string rejection;
                     // Broadcast only a revision the server has also applied,
@@ -140,6 +138,8 @@ namespace MELNOTO.BetterCombat
                             + rejection);
                         return;
                     }
+                    _lastServerPolicy = bytes;
+                    Plugin.Policy = policy;
                     _network.Broadcast(PolicySnapshot,
                         PolicyPackage(_policyRevision, bytes), 0,
                         NetworkMessageFlags.Reliable | NetworkMessageFlags.Ordered);
@@ -168,17 +168,24 @@ namespace MELNOTO.BetterCombat
             if (_disposed || !ZNet.instance || !ZNet.instance.IsServer())
                 return;
             // A request can arrive before the first server tick; the policy is then built and
-            // applied here so the peer never gets an empty payload.
+            // applied here so the peer never gets an empty payload; a rejected one is not sent.
             if (_lastServerPolicy.Length == 0)
             {
-                Plugin.Policy = _createPolicy();
-                _lastServerPolicy = Plugin.Policy.Serialize();
+                var policy = _createPolicy();
+                var bytes = policy.Serialize();
                 _policyRevision = Math.Max(_policyRevision + 1,
                     DateTime.UtcNow.Ticks);
                 PolicySnapshot applied;
                 string rejection;
-                _policies.TryApply(Plugin.ModuleId, _policyRevision,
-                    _lastServerPolicy, true, out applied, out rejection);
+                if (!_policies.TryApply(Plugin.ModuleId, _policyRevision,
+                    bytes, true, out applied, out rejection))
+                {
+                    Plugin.Log.LogError("Server combat policy rejected: "
+                        + rejection);
+                    return;
+                }
+                Plugin.Policy = policy;
+                _lastServerPolicy = bytes;
             }
             _network.SendToPeer(context.PeerId, PolicySnapshot,
                 PolicyPackage(_policyRevision, _lastServerPolicy),

@@ -65,6 +65,11 @@ internal static class EquipmentAutomation
     private static ItemDrop.ItemData _waterRight;
     private static ItemDrop.ItemData _waterLeft;
     /// <summary>
+    /// Set once a hide that remembered something also took the left hand; only then can the left
+    /// hand cancel the restore.
+    /// </summary>
+    private static bool _waterLeftHidden;
+    /// <summary>
     /// Set during restoration so re-equipping a one-handed weapon does not also pull in a shield.
     /// </summary>
     private static bool _restoringWaterItems;
@@ -101,6 +106,8 @@ internal static class EquipmentAutomation
         if (!onlyRightHand && _waterLeft == null
             && GetLeftItem(player) != null)
             _waterLeft = GetLeftItem(player);
+        if (!onlyRightHand && (_waterRight != null || _waterLeft != null))
+            _waterLeftHidden = true;
     }
 
     internal static void TryRestoreSwimmingItems(Player player)
@@ -118,10 +125,11 @@ internal static class EquipmentAutomation
 
         ItemDrop.ItemData currentRight = GetRightItem(player);
         ItemDrop.ItemData currentLeft = GetLeftItem(player);
-        // If the player equipped something else in either hand, the whole captured loadout is
+        // If the player equipped something else in a hidden hand, the whole captured loadout is
         // abandoned.
         if (EquipmentRules.IsDeliberateReplacement(currentRight, _waterRight)
-            || EquipmentRules.IsDeliberateReplacement(currentLeft, _waterLeft)) {
+            || _waterLeftHidden
+               && EquipmentRules.IsDeliberateReplacement(currentLeft, _waterLeft)) {
             ClearWaterItems();
             return;
         }
@@ -179,7 +187,7 @@ internal static class EquipmentAutomation
     private static ItemDrop.ItemData GetLeftItem(Humanoid humanoid)
     { return LeftItem(humanoid); }
     private static void ClearWaterItems()
-    { _waterRight = null; _waterLeft = null; }
+    { _waterRight = null; _waterLeft = null; _waterLeftHidden = false; }
 
 }
 

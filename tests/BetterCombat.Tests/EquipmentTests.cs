@@ -47,6 +47,13 @@ public class EquipmentTests : PluginTest
         Assert.Same(axe, player.GetCurrentWeapon());
         Assert.Same(shield, Field<ItemDrop.ItemData>(player, "m_leftItem"));
         Assert.Equal(1, Core.Metrics.Get(Plugin.ModuleId, "swim_loadouts_restored"));
+
+        // A hide that takes only the right hand leaves the shield where it was: no choice of the player's.
+        player.m_onGround = false;
+        player.HideHandItems(onlyRightHand: true);
+        player.m_onGround = true;
+        Frame();
+        Assert.Same(axe, player.GetCurrentWeapon());
     }
 
     [Fact]
