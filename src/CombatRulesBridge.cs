@@ -6,11 +6,11 @@ namespace MELNOTO.BetterCombat
 {
     internal static class CombatRulesBridge
     {
-        private static long _action;
+        private static long _actionCounter;
         internal static string Action(string kind)
         {
             // Each call yields a unique action id for the process, such as "parry:42".
-            return kind + ":" + System.Threading.Interlocked.Increment(ref _action);
+            return kind + ":" + System.Threading.Interlocked.Increment(ref _actionCounter);
         }
         internal static double Now => Time.unscaledTime;
         internal static CombatItem Item(ItemDrop.ItemData item)

@@ -24,10 +24,10 @@ namespace MELNOTO.BetterCombat.Patches
             __state = new DamageState();
             // Without a hit, an enabled policy or the core, vanilla damage runs unchanged.
             if (hit == null || !Plugin.Policy.Enabled || Plugin.Core == null) return true;
-            var zdo = __instance.GetComponent<ZNetView>();
+            var nview = __instance.GetComponent<ZNetView>();
             // Rules run only on the owning instance, so each hit is evaluated once and not again
             // on every peer.
-            if (!zdo || !zdo.IsValid() || !zdo.IsOwner()) return true;
+            if (!nview || !nview.IsValid() || !nview.IsOwner()) return true;
 
             var attacker = hit.GetAttacker();
             string action = CombatRulesBridge.Action("damage");
@@ -107,8 +107,8 @@ namespace MELNOTO.BetterCombat.Patches
             // The hook only acts once health is at or below 0; living characters go straight to
             // vanilla.
             if (!__instance || __instance.GetHealth() > 0f || Plugin.Core == null) return true;
-            var zdo = __instance.GetComponent<ZNetView>();
-            if (!zdo || !zdo.IsValid() || !zdo.IsOwner()) return true;
+            var nview = __instance.GetComponent<ZNetView>();
+            if (!nview || !nview.IsValid() || !nview.IsOwner()) return true;
 
             var context = new DeathRuleContext(
                 CombatRulesBridge.Action("death"),

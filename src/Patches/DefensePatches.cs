@@ -90,13 +90,13 @@ namespace MELNOTO.BetterCombat.Patches
                 __state.DurabilityBefore, DurabilityUseKind.BlockPayment, __state.Action);
             // Damage still on the hit after blocking is taken as the unblocked part; a null hit
             // falls back to Incoming.
-            float blocked = hit?.GetTotalDamage() ?? __state.Incoming;
+            float unblocked = hit?.GetTotalDamage() ?? __state.Incoming;
             Plugin.Core.Events.Publish(Plugin.ModuleId, new CombatBlockResolvedEvent(
                 __state.Action, CombatActorSnapshot.From(CombatIdentity.Actor(__state.Attacker)),
                 CombatActorSnapshot.From(CombatIdentity.Actor(__instance)),
                 CombatItemSnapshot.From(CombatRulesBridge.Item(__state.Item)),
                 __state.Perfect, Mathf.Max(0f, __state.Incoming),
-                Mathf.Max(0f, __state.Incoming - blocked),
+                Mathf.Max(0f, __state.Incoming - unblocked),
                 Mathf.Max(0f, __state.StaminaBefore -
                     (__instance is Player player ? player.GetStamina() : 0f)),
                 CombatIdentity.Context(__state.Attacker, __instance),

@@ -234,9 +234,9 @@ internal static class DodgeInputPatch
                                ref bool dodge, out DodgeRequestState __state)
     {
         // Request gets the combined signal because jump with block is also a native dodge trigger.
-        bool blockCouldDodge = DodgePriorityRules.IsNativeRequest(
+        bool nativeDodgePressed = DodgePriorityRules.IsNativeRequest(
             dodge, jump, block, blockHold, ResponsiveBlock.IsRawBlocking(__instance));
-        __state = DodgeInput.Request(__instance, blockCouldDodge);
+        __state = DodgeInput.Request(__instance, nativeDodgePressed);
         if (__state == null || !__state.Requested) return;
         // Every action input is cleared so native SetControls acts on none of them. The dodge
         // itself is issued in the postfix.
