@@ -222,8 +222,7 @@ internal sealed class BetterCombatConfig
     private void RemoveObsoleteSettings()
     {
         var removed = false;
-        const string section = "Dodge";
-        foreach(var definition in new[]{new ConfigDefinition(section, "DodgeHotkey"), new ConfigDefinition("Poise", "EnemyPoiseMultiplier"), new ConfigDefinition("Poise", "BossPoise"), new ConfigDefinition("Poise", "BossPoiseHealthFactor"), new ConfigDefinition("HUD", "ShowPoiseBars"), new ConfigDefinition("HUD", "PoiseBarHeight"), new ConfigDefinition("HUD", "PoiseBarColor"), new ConfigDefinition("HUD", "PoiseBreakColor"), new ConfigDefinition("HUD", "PoiseFadeSeconds")})
+        foreach(var definition in new[]{new ConfigDefinition("Dodge", "DodgeHotkey"), new ConfigDefinition("Poise", "EnemyPoiseMultiplier"), new ConfigDefinition("Poise", "BossPoise"), new ConfigDefinition("Poise", "BossPoiseHealthFactor"), new ConfigDefinition("HUD", "ShowPoiseBars"), new ConfigDefinition("HUD", "PoiseBarHeight"), new ConfigDefinition("HUD", "PoiseBarColor"), new ConfigDefinition("HUD", "PoiseBreakColor"), new ConfigDefinition("HUD", "PoiseFadeSeconds")})
         {
             // ConfigFile.Remove only removes bound entries, so each orphaned key is bound first. A
             // string type is used because only the key matters.

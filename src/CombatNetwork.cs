@@ -43,7 +43,7 @@ namespace MELNOTO.BetterCombat
         private bool _clientHasPolicy;
         private bool _clientPolicySuppressed;
         private bool _disposed;
-        private BepInEx.Configuration.ConfigFile _configFile;
+        private ConfigFile _configFile;
         private readonly HashSet<ConfigEntryBase> _policyEntries = new HashSet<ConfigEntryBase>();
 
         internal CombatNetwork(ICoreServices core, BetterCombatConfig config)

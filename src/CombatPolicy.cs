@@ -67,7 +67,7 @@ namespace MELNOTO.BetterCombat
             {
                 // Schema 6 carries the combat reset delay.  Never reinterpret
                 // a policy written with another schema.
-                writer.Write(CombatPolicy.SchemaVersion);
+                writer.Write(SchemaVersion);
                 // Field order is the wire format: each float takes 4 bytes, each bool and enum 1
                 // byte, after the 4-byte schema number.
                 writer.Write(Enabled);
@@ -118,7 +118,7 @@ namespace MELNOTO.BetterCombat
                     var schema = reader.ReadInt32();
                     // The schema is read first, so a policy from another schema is refused before
                     // any field is interpreted.
-                    if (schema != CombatPolicy.SchemaVersion)
+                    if (schema != SchemaVersion)
                     {
                         error = "Unsupported policy schema " + schema + ".";
                         return false;

@@ -68,7 +68,7 @@ namespace MELNOTO.BetterCombat.Patches
                     ResponsiveBlock.IsLocalOwner(player),
                     DodgeInput.GameplayInputAvailable(),
                     hotkey.IsDown(),
-                    player && ((Character)player).IsDrawingBow(),
+                    player && player.IsDrawingBow(),
                     weapon != null && weapon.m_shared != null &&
                         WeaponKinds.IsDrawBow(weapon.m_shared.m_skillType))) return false;
 
@@ -77,7 +77,7 @@ namespace MELNOTO.BetterCombat.Patches
             AttackDrawTime.Invoke(player) = -1f;
             // Weapon and m_shared are non-null here because CanCancel required drawBowWeapon.
             var drawState = weapon.m_shared.m_attack.m_drawAnimationState;
-            var zAnim = ((Character)player).GetZAnim();
+            var zAnim = player.GetZAnim();
             if (zAnim != null && !string.IsNullOrEmpty(drawState))
                 zAnim.SetBool(drawState, false);
             Plugin.Core?.Metrics.Increment(Plugin.ModuleId, "bow_draws_cancelled", 1);
